@@ -1,0 +1,25 @@
+using System;
+using GC.Data.Model;
+using GC.DAQ;
+
+namespace GC.DAQ
+{
+    /// <summary>
+    /// Holds no members.
+    /// </summary>
+    internal class LoggingThread
+    {
+    }
+
+    internal class LoggingOptions
+    {
+        /// <summary>
+        /// Has no fields to initialise.
+        /// </summary>
+        public LoggingOptions()
+        {
+            
+        }
+    }
+
+}

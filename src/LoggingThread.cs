@@ -1,5 +1,4 @@
 using System;
-using GC.Data.Model;
 using GC.DAQ;
 
 namespace GC.DAQ

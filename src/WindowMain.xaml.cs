@@ -623,7 +623,7 @@ namespace GC.DAQ
          SetDisplayStatus("Connecting...");
 
          Log.Debug("Initializing port " + Registry.port);
-         int result = gcmsg.Initialize(Registry.port);
+         int result = Registry.port == "DEBUG" ? gcmsg.Initialize(new DebugSerialPort()) : gcmsg.Initialize(Registry.port);
          if (result != 0)
          {
             Log.Error("Error connectingto device");

@@ -427,6 +427,13 @@ namespace GC.DAQ
          }
       }
 
+      private void WriteCSVLine(StreamWriter writer)
+      {
+         // Date, time and the last polled temperature in ºC, as ReadCSVFile reads them back.
+         DateTime now = DateTime.Now;
+         writer.WriteLine(now.ToShortDateString() + "," + now.ToLongTimeString() + "," + currentTemperature);
+      }
+
       private void OpenFileForWriting()
       {
          try

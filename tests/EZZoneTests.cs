@@ -1,0 +1,29 @@
+using Xunit;
+
+namespace GC.DAQ.Tests
+{
+    /// <summary>
+    /// Runs EZZone on the stand-in driver, stubs/EZZONEDriver.c.
+    /// </summary>
+    public class EZZoneTests
+    {
+        [Fact]
+        public void SetPointTemperatureAndChecksGoThroughTheDriver()
+        {
+            Assert.NotEqual(0, EZZone.initialize("COM3"));
+            EZZone.setSetTemperature("COM3", 16, 30);
+            Assert.Equal(30f, EZZone.getSetTemperature("COM3", 16));
+            Assert.Equal(26f, EZZone.getTemperature("COM3", 16));
+            Assert.Equal(27f, EZZone.getTemperature("COM3", 16));
+            Assert.True(EZZone.thermocouplePresent("COM3", 16));
+            Assert.True(EZZone.isCelsius("COM3", 16));
+            Assert.NotEqual(0, EZZone.close("COM3"));
+        }
+
+        [Fact]
+        public void AClosedPortHasNoThermocouple()
+        {
+            Assert.False(EZZone.thermocouplePresent("COM4", 16));
+        }
+    }
+}

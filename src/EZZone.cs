@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.Runtime.InteropServices;
 using System.Text;
 using System.IO.Ports;
@@ -106,19 +107,19 @@ namespace GC.DAQ
             try
             {
                 mut.WaitOne();
-                // The return code of Read is ignored, so a failed read parses whatever busReturn
-                // still holds from an earlier call.
-                Read(port, address, 4001, 1, busReturn);
+                sbyte readResult = Read(port, address, 4001, 1, busReturn);
+                // The reply is taken while the mutex is held, so another call cannot overwrite it
+                // first. A parse failure then falls through to the catch with the mutex free.
+                string reading = busReturn.ToString();
                 mut.ReleaseMutex();
-                // The mutex is released before parsing, so a parse failure here falls through to
-                // the catch with the mutex already free and returns 0.
-                return float.Parse(busReturn.ToString());
+                // A failed read gives NaN, not whatever busReturn held from an earlier call.
+                return readResult == 0 ? float.Parse(reading, CultureInfo.InvariantCulture) : float.NaN;
             } catch (Exception e)
             {
                 // Any failure, including a malformed reading, is reported only to the console and
-                // shows up as a temperature of 0.
+                // shows up as NaN.
                 Console.WriteLine(e.ToString());
-                return 0;
+                return float.NaN;
             }
         }
 
@@ -133,9 +134,11 @@ namespace GC.DAQ
             // Unlike getTemperature there is no catch, so a value that does not parse throws to
             // the caller after the mutex has been released.
             mut.WaitOne();
-            Read(port, address, 7001, 1, busReturn);
+            sbyte readResult = Read(port, address, 7001, 1, busReturn);
+            string reading = busReturn.ToString();
             mut.ReleaseMutex();
-            return float.Parse(busReturn.ToString());
+            // As in getTemperature, a failed read gives NaN.
+            return readResult == 0 ? float.Parse(reading, CultureInfo.InvariantCulture) : float.NaN;
         }
 
         /// <summary>
@@ -147,9 +150,9 @@ namespace GC.DAQ
         public static void setSetTemperature(string port, byte address, float newSetTemperature)
         {
             mut.WaitOne();
-            // The setpoint goes out as text formatted with the current culture, the same way
+            // The setpoint goes out as invariant-culture text, with a decimal point, the same way
             // getSetTemperature parses it back.
-            Write(port, address, 7001, 1, newSetTemperature.ToString());
+            Write(port, address, 7001, 1, newSetTemperature.ToString(CultureInfo.InvariantCulture));
             mut.ReleaseMutex();
         }
 
@@ -161,14 +164,13 @@ namespace GC.DAQ
         /// <returns></returns>
         public static bool thermocouplePresent(string port, byte address)
         {
-            // The mutex is released on both return paths below; a reply that does not parse as an
-            // integer throws out of int.Parse without releasing it.
+            // The mutex is released on both return paths below.
             mut.WaitOne();
             if (Read(port, address, 4002, 1, busReturn) == 0)
             {
                 // Only a successful read that returns 61 counts as present; a failed read or any
-                // other value gives false.
-                if (int.Parse(busReturn.ToString()) == 61)
+                // other value, integer or not, gives false.
+                if (int.TryParse(busReturn.ToString(), out int reply) && reply == 61)
                 {
                     mut.ReleaseMutex();
                     return true;
@@ -187,14 +189,12 @@ namespace GC.DAQ
         public static bool isCelsius(string port, byte address)
         {
             mut.WaitOne();
-            // The read result is not checked, so a failed read is judged by the previous contents
-            // of busReturn.
-            Read(port, address, 17050, 1,busReturn);
+            sbyte readResult = Read(port, address, 17050, 1,busReturn);
             try
             {
-                // Only 30 means not Celsius; any other integer is taken as Celsius, and
-                // unparseable text gives false.
-                if (int.Parse(busReturn.ToString()) == 30)
+                // Only 30 means not Celsius; any other integer is taken as Celsius, and a failed
+                // read or unparseable text gives false.
+                if (readResult != 0 || int.Parse(busReturn.ToString()) == 30)
                 {
                     mut.ReleaseMutex();
                     return false;

@@ -1,3 +1,4 @@
+using System.Globalization;
 using Xunit;
 
 namespace GC.DAQ.Tests
@@ -24,6 +25,35 @@ namespace GC.DAQ.Tests
         public void AClosedPortHasNoThermocouple()
         {
             Assert.False(EZZone.thermocouplePresent("COM4", 16));
+        }
+
+        [Fact]
+        public void AFailedReadIsNotAnsweredFromAnEarlierReply()
+        {
+            EZZone.initialize("COM5");
+            Assert.True(EZZone.thermocouplePresent("COM5", 16));
+            EZZone.close("COM5");
+            Assert.Equal(float.NaN, EZZone.getTemperature("COM5", 16));
+            Assert.Equal(float.NaN, EZZone.getSetTemperature("COM5", 16));
+            Assert.False(EZZone.isCelsius("COM5", 16));
+        }
+
+        [Fact]
+        public void AFractionalSetPointCrossesTheDriverWithADecimalPoint()
+        {
+            CultureInfo culture = CultureInfo.CurrentCulture;
+            try
+            {
+                CultureInfo.CurrentCulture = new CultureInfo("fr-FR");
+                EZZone.initialize("COM6");
+                EZZone.setSetTemperature("COM6", 16, 30.5f);
+                Assert.Equal(30.5f, EZZone.getSetTemperature("COM6", 16));
+            }
+            finally
+            {
+                CultureInfo.CurrentCulture = culture;
+                EZZone.close("COM6");
+            }
         }
     }
 }

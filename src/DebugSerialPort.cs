@@ -78,9 +78,9 @@ namespace GC.DAQ
                 Answer("M", 1);
             else if (command == "GV" && data == "A")
                 Answer("A", (int)Math.Max(0, Math.Min(100, (setPoint - temperature) * 10)));
-            else if (command == "SV" && data.StartsWith("S") && float.TryParse(data.Substring(1), NumberStyles.Float, CultureInfo.CurrentCulture, out value))
+            else if (command == "SV" && data.StartsWith("S") && float.TryParse(data.Substring(1), NumberStyles.Float, CultureInfo.InvariantCulture, out value))
             {
-                // SetUnitSetTemperature writes the value with the current culture.
+                // As a device does, it reads the value only with a decimal point.
                 setPoint = value;
                 Answer("S", setPoint);
             }

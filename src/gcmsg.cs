@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO.Ports;
 using System.Text;
 using System.Threading;
@@ -244,9 +245,9 @@ namespace GC.DAQ
         public static void SetUnitSetTemperature(string port, byte address, float newSetTemperature)
         {
             StringBuilder stringb = new StringBuilder();
-            // The float is formatted with the current culture, so a comma decimal separator can
-            // reach the device.
-            stringb.Append("S").Append(newSetTemperature);
+            // The float is formatted with the invariant culture, so the device always gets a decimal
+            // point.
+            stringb.Append("S").Append(newSetTemperature.ToString(CultureInfo.InvariantCulture));
             byte[] msgSend = BuildGCMessage("SV", stringb.ToString());
             byte[] responseBytes = SendGCMessage(address, msgSend);
             Log.Info("Sent set SetTemperature GC Message");
@@ -311,10 +312,10 @@ namespace GC.DAQ
                 int bytesRead = 0;
 
                 // Reads byte by byte until '>'. Each byte waits up to the port's ReadTimeout (2000
-                // ms for ports opened by name), and a timeout returns null. A '>' inside the
-                // payload or checksum ends the read early, and the resulting short message fails
-                // the length check.
-                while ((bytesRead = SPort.ReadByte()) != '>')
+                // ms for ports opened by name), and a timeout returns null. Once the header is
+                // valid, a '>' before the end that the length byte gives, as in the payload or
+                // checksum, is kept as data.
+                while ((bytesRead = SPort.ReadByte()) != '>' || (returnBytes.Count > 1 && returnBytes[0] + returnBytes[1] == 0xFF && returnBytes.Count <= returnBytes[0]))
                 {
                     returnBytes.Add((byte) bytesRead);
                 }

@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using Xunit;
 
 namespace GC.DAQ.Tests
@@ -69,6 +70,24 @@ namespace GC.DAQ.Tests
 
             gcmsg.Close("DEBUG");
             Assert.Throws<ArgumentNullException>(() => gcmsg.GetTemperature("DEBUG", 16));
+        }
+
+        [Fact]
+        public void AFractionalSetPointReachesTheDeviceWithADecimalPoint()
+        {
+            CultureInfo culture = CultureInfo.CurrentCulture;
+            try
+            {
+                CultureInfo.CurrentCulture = new CultureInfo("fr-FR");
+                Assert.Equal(0, gcmsg.Initialize(new DebugSerialPort()));
+                gcmsg.SetUnitSetTemperature("DEBUG", 16, 30.5f);
+                Assert.Equal(30.5f, gcmsg.GetUnitSetTemperature("DEBUG", 16));
+            }
+            finally
+            {
+                CultureInfo.CurrentCulture = culture;
+                gcmsg.Close("DEBUG");
+            }
         }
     }
 }

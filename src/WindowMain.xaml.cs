@@ -406,12 +406,12 @@ namespace GC.DAQ
             try
             {
                // Each line is expected as date, time and temperature. The first two columns are
-               // joined and parsed as one DateTime, and the third is read as Celsius, then
-               // converted when the display is in Fahrenheit.
+               // joined and parsed as one DateTime, and the third is read as Celsius, with a
+               // decimal point, then converted when the display is in Fahrenheit.
                dataPoints.Add(
                    new XDate(DateTime.Parse(
                        splitLine[0] + " " + splitLine[1])),
-                   isCelsius ? double.Parse(splitLine[2]) : gcmsg.ToFarenheit((float)double.Parse(splitLine[2])));
+                   isCelsius ? double.Parse(splitLine[2], CultureInfo.InvariantCulture) : gcmsg.ToFarenheit((float)double.Parse(splitLine[2], CultureInfo.InvariantCulture)));
             }
             catch (Exception)
             {
@@ -429,9 +429,10 @@ namespace GC.DAQ
 
       private void WriteCSVLine(StreamWriter writer)
       {
-         // Date, time and the last polled temperature in ºC, as ReadCSVFile reads them back.
+         // Date, time and the last polled temperature in ºC, as ReadCSVFile reads them back. The
+         // temperature takes a decimal point, so a decimal comma cannot split it into two columns.
          DateTime now = DateTime.Now;
-         writer.WriteLine(now.ToShortDateString() + "," + now.ToLongTimeString() + "," + currentTemperature);
+         writer.WriteLine(now.ToShortDateString() + "," + now.ToLongTimeString() + "," + currentTemperature.ToString(CultureInfo.InvariantCulture));
       }
 
       private void OpenFileForWriting()
@@ -573,7 +574,7 @@ namespace GC.DAQ
                // set interval to value in textbox
                loggingInterval = (int)(float.Parse(textLoggingInterval.Text) * 1000);
             }
-            if (loggingInterval < 100)
+            if (loggingInterval < 1000)
             {
                Log.Error("Interval of less than 1 second selected");
                Error.show("Please set an interval of 1 second or greater.");
@@ -706,10 +707,20 @@ namespace GC.DAQ
             Log.Debug("Raising Set temperature");
             // The one-degree step is applied in the displayed units before conversion, so in
             // Fahrenheit mode a step is 1 °F, about 0.56 °C. The device is always sent Celsius.
-            if (isCelsius)
-               gcmsg.SetUnitSetTemperature(Registry.port, Registry.address, float.Parse(lblSetTemp.Text) + 1);
-            else
-               gcmsg.SetUnitSetTemperature(Registry.port, Registry.address, gcmsg.ToCelsius(float.Parse(lblSetTemp.Text) + 1));
+            // A box that holds no number, as once focused until the next status tick, is reported
+            // as in ButtonSetClick.
+            try
+            {
+               if (isCelsius)
+                  gcmsg.SetUnitSetTemperature(Registry.port, Registry.address, float.Parse(lblSetTemp.Text) + 1);
+               else
+                  gcmsg.SetUnitSetTemperature(Registry.port, Registry.address, gcmsg.ToCelsius(float.Parse(lblSetTemp.Text) + 1));
+            }
+            catch (FormatException)
+            {
+               Log.Debug("Format exception in input set point");
+               Error.show("Please check that you have entered a number into the set temperature box.");
+            }
          }
       }
 
@@ -719,10 +730,18 @@ namespace GC.DAQ
          {
             // Lower Temperature Set Point 1 degree
             Log.Debug("Lowering set temperature");
-            if (isCelsius)
-               gcmsg.SetUnitSetTemperature(Registry.port, Registry.address, float.Parse(lblSetTemp.Text) - 1);
-            else
-               gcmsg.SetUnitSetTemperature(Registry.port, Registry.address, gcmsg.ToCelsius(float.Parse(lblSetTemp.Text) - 1));
+            try
+            {
+               if (isCelsius)
+                  gcmsg.SetUnitSetTemperature(Registry.port, Registry.address, float.Parse(lblSetTemp.Text) - 1);
+               else
+                  gcmsg.SetUnitSetTemperature(Registry.port, Registry.address, gcmsg.ToCelsius(float.Parse(lblSetTemp.Text) - 1));
+            }
+            catch (FormatException)
+            {
+               Log.Debug("Format exception in input set point");
+               Error.show("Please check that you have entered a number into the set temperature box.");
+            }
          }
       }
 
@@ -871,7 +890,10 @@ namespace GC.DAQ
 
          // Prompt the user
          if (saveDlg.ShowDialog() != true)
+         {
+            File.Delete(tempFile);
             return;
+         }
 
          // Overwrite prompt
          if (File.Exists(saveDlg.FileName))
@@ -884,6 +906,7 @@ namespace GC.DAQ
 
          // Move the file to the saved location.
          File.Copy(tempFile, saveDlg.FileName);
+         File.Delete(tempFile);
       }
    }
 }

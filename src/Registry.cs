@@ -39,6 +39,7 @@ namespace GC.DAQ
             // when narrowed to byte.
             int tempAddress = (int)key.GetValue("address");
             address = (byte)tempAddress;
+            key.Close();
         }
 
         public static void writeSettings()
@@ -47,6 +48,7 @@ namespace GC.DAQ
             // Assumes readSettings has already created the key; OpenSubKey returns null otherwise.
             key.SetValue("port", port);
             key.SetValue("address", (int)address);
+            key.Close();
         }
 
         public static bool checkCurrentPort()

@@ -55,14 +55,14 @@ namespace GC.DAQ
         /// Takes one request as BuildGCMessage frames it and queues the answer. A request it does
         /// not know gets no answer.
         /// </summary>
-        public void Write(byte[] bytes, int i, int length)
+        public void Write(byte[] bytes, int offset, int length)
         {
             if (!IsOpen)
                 throw new InvalidOperationException("The port is closed.");
 
             // Length, complement, two-letter command, data, two checksum bytes and '>'.
-            string command = Encoding.ASCII.GetString(bytes, i + 2, 2);
-            string data = Encoding.ASCII.GetString(bytes, i + 4, length - 7);
+            string command = Encoding.ASCII.GetString(bytes, offset + 2, 2);
+            string data = Encoding.ASCII.GetString(bytes, offset + 4, length - 7);
             float value;
             Log.Debug("Simulated device received " + command + " " + data);
 

@@ -16,19 +16,19 @@ namespace GC.DAQ
         /// <summary>
         /// This function initializes communication with a EZ-ZONE through the port comm
         /// </summary>
-        /// <param name="arg1">Pointer to string containing port name. e.g. “COM2”.</param>
+        /// <param name="PortName">Pointer to string containing port name. e.g. “COM2”.</param>
         /// <returns>Returns nonzero if port is opened succesfully</returns>
         [DllImport("EZZONEDriver.dll", EntryPoint = "EZZONEDriver_Init")]
-        private static extern sbyte Init(String arg1);
+        private static extern sbyte Init(String PortName);
 
 
         /// <summary>
         /// This function closes communication with the EZ-ZONE through a port comm
         /// </summary>
-        /// <param name="arg1">Pointer to string containing port name. e.g. “COM2”.</param>
+        /// <param name="PortName">Pointer to string containing port name. e.g. “COM2”.</param>
         /// <returns>Returns nonzero if port is closed succesfully</returns>
         [DllImport("EZZONEDriver.dll", EntryPoint = "EZZONEDriver_Close")]
-        private static extern sbyte Close(String arg1);
+        private static extern sbyte Close(String PortName);
 
         /// <summary>
         /// This function reads a parameter value from an EZ-ZONE onto a serial data bus shared by multiple instruments.

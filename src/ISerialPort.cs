@@ -27,12 +27,12 @@ namespace GC.DAQ
         void DiscardOutBuffer();
         
         /// <summary>
-        /// Writes a set number of bytes to the port starting from index i
+        /// Writes a set number of bytes to the port starting from the given offset
         /// </summary>
         /// <param name="bytes"></param>
-        /// <param name="i"></param>
+        /// <param name="offset"></param>
         /// <param name="length"></param>
-        void Write(Byte[] bytes, int i, int length);
+        void Write(Byte[] bytes, int offset, int length);
 
         /// <summary>
         /// The number of bytes in the out buffer waiting to be sent.

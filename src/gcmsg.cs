@@ -367,12 +367,12 @@ namespace GC.DAQ
             // The length byte counts command, data, the two checksum bytes and the terminator, but
             // not itself or its complement. For "GV" with "T" that is 2 + 1 + 2 + 1 = 6. It is
             // cast to a byte, so a longer message wraps silently.
-            byte C = (byte)(command.Length + data.Length + 2 + 1);
-            // The second byte is the one's complement of the length, so C + L is always 0xFF.
-            // ParseGCMessage uses this to check the response header.
-            byte L = (byte)((C ^ 0xFF) & 0xFF);
-            outb.Add(C);
-            outb.Add(L);
+            byte length = (byte)(command.Length + data.Length + 2 + 1);
+            // The second byte is the one's complement of the length, so the two always add up to
+            // 0xFF. ParseGCMessage uses this to check the response header.
+            byte complement = (byte)((length ^ 0xFF) & 0xFF);
+            outb.Add(length);
+            outb.Add(complement);
 
             foreach (char x in command)
             {
@@ -410,23 +410,23 @@ namespace GC.DAQ
             List<byte[]> outb = new List<byte[]>();
             // Reading bytes 0 and 1 needs at least two bytes. A shorter array throws
             // IndexOutOfRangeException here, outside the try block.
-            int C = recvBytes[0];
-            int L = recvBytes[1];
+            int length = recvBytes[0];
+            int complement = recvBytes[1];
 
-            if (C + L != 0xFF)
+            if (length + complement != 0xFF)
             {
                 return null; //Command length is incorrect
             }
-            // The length byte excludes the two header bytes, so a complete response is exactly C +
-            // 2 bytes long.
-            if (C + 2 != recvBytes.Length)
+            // The length byte excludes the two header bytes, so a complete response is exactly
+            // length + 2 bytes long.
+            if (length + 2 != recvBytes.Length)
             {
                 return null; //Response is not correct length
             }
             // The content is the length minus the checksum and terminator (3) and minus the two
             // address bytes plus one more byte. The last of these is returned separately as the
             // third field.
-            int msgLen = C - 2 - 4;
+            int msgLen = length - 2 - 4;
 
             try
             {

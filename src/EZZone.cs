@@ -75,9 +75,8 @@ namespace GC.DAQ
         /// <returns>-1 if error</returns>
         public static sbyte initialize(string port)
         {
-            sbyte errorCode=0;
             mut.WaitOne();
-            errorCode = Init(port);
+            sbyte errorCode = Init(port);
             mut.ReleaseMutex();
             return errorCode;
         }
@@ -89,9 +88,8 @@ namespace GC.DAQ
         /// <returns></returns>
         public static sbyte close(string port)
         {
-            sbyte errorCode = 0;
             mut.WaitOne();
-            errorCode = Close(port);
+            sbyte errorCode = Close(port);
             mut.ReleaseMutex();
             return errorCode;
         }

@@ -1,5 +1,4 @@
 using System;
-using GC.DAQ;
 
 namespace GC.DAQ
 {

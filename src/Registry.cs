@@ -37,8 +37,7 @@ namespace GC.DAQ
             port = (string)key.GetValue("port");
             // The address is stored as a DWORD and unboxed as int; a value outside 0 to 255 wraps
             // when narrowed to byte.
-            int tempAddress = (int)key.GetValue("address");
-            address = (byte)tempAddress;
+            address = (byte)(int)key.GetValue("address");
             key.Close();
         }
 

@@ -395,14 +395,11 @@ namespace GC.DAQ
       {
          // Opens a log file and loads the data into the graph
          Log.Debug("Reading from log file");
-         string nextLine;
          string[] splitLine;
-         MessageBoxResult result;
-         string[] allLines = File.ReadAllLines(textLoggingFile.Text.ToString(CultureInfo.InvariantCulture));
+         string[] allLines = File.ReadAllLines(textLoggingFile.Text);
          for (int i = 0; i < allLines.Length; i++)
          {
-            nextLine = allLines[i];
-            splitLine = nextLine.Split(',');
+            splitLine = allLines[i].Split(',');
             try
             {
                // Each line is expected as date, time and temperature. The first two columns are
@@ -418,8 +415,7 @@ namespace GC.DAQ
                Log.Error("Error reading from log file");
                // A bad line prompts the user. Yes skips that line and goes on, No stops reading.
                // Points already added stay on the graph either way.
-               result = MessageBox.Show("Error reading file. Continue reading? ", "Error", MessageBoxButton.YesNo, MessageBoxImage.Error, MessageBoxResult.OK);
-               if (result == MessageBoxResult.No)
+               if (MessageBox.Show("Error reading file. Continue reading? ", "Error", MessageBoxButton.YesNo, MessageBoxImage.Error, MessageBoxResult.OK) == MessageBoxResult.No)
                {
                   break;
                }
@@ -791,7 +787,7 @@ namespace GC.DAQ
          // Both points carry the same value, so the curve is a horizontal line at the latest set
          // point.
          setPoint.Add((XDate)DateTime.Now, sp);
-         setPoint.Add((XDate)gStartTime, sp);
+         setPoint.Add(gStartTime, sp);
       }
 
       private void ButtonSetClick(object sender, RoutedEventArgs e)

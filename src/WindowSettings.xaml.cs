@@ -61,7 +61,7 @@ namespace GC.DAQ
                 // The typed value is shifted back by 15, so entering 1 stores 16. byte.Parse
                 // rejects anything above 255, and the sum is narrowed to byte, so 241 through 255
                 // wrap to 0 through 14 and then fail the address check.
-                Registry.address = (byte)(byte.Parse(textAddress.Text.ToString(CultureInfo.InvariantCulture)) + 15);
+                Registry.address = (byte)(byte.Parse(textAddress.Text) + 15);
                 // The non-short-circuit & always runs both checks. A missing selection throws on
                 // ToString above and is caught below.
                 if (Registry.checkCurrentAddress() & Registry.checkCurrentPort())

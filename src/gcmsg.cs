@@ -244,14 +244,14 @@ namespace GC.DAQ
 
         public static void SetUnitSetTemperature(string port, byte address, float newSetTemperature)
         {
-            StringBuilder stringb = new StringBuilder();
             // The float is formatted with the invariant culture, so the device always gets a decimal
             // point.
-            stringb.Append("S").Append(newSetTemperature.ToString(CultureInfo.InvariantCulture));
-            byte[] msgSend = BuildGCMessage("SV", stringb.ToString());
+            byte[] msgSend = BuildGCMessage("SV", "S" + newSetTemperature.ToString(CultureInfo.InvariantCulture));
             byte[] responseBytes = SendGCMessage(address, msgSend);
             Log.Info("Sent set SetTemperature GC Message");
-            byte[][] responseFields = ParseGCMessage(responseBytes);
+            // The reply is not used, but a null one, from a failed exchange, throws
+            // ArgumentNullException here for the caller to catch.
+            ParseGCMessage(responseBytes);
         }
 		
         public static bool ThermocouplePresent(string port, byte address)
